@@ -165,6 +165,10 @@ internal sealed class NetworkChat
     }
 }
 /// <summary>
+/// The one chat message: Kind as above, Name the version or the sender, Body a ChatProtocol packet.
+/// </summary>
+internal struct ChatWireV2 : NetworkMessage { public byte Kind; public string Name; public byte[] Body; }
+/// <summary>
 /// The handlers are registered again when the server starts or the client connects, so they are in
 /// place for each session.
 /// </summary>
