@@ -15,11 +15,12 @@ namespace UnityEngine.InputSystem
         public static Keyboard current;
         public readonly ButtonControl enterKey = new(), numpadEnterKey = new();
         public bool imeEnabled;
+        public Vector2 imeCursorPosition;
         public event Action<char> onTextInput;
         public event Action<IMECompositionString> onIMECompositionChange;
         public void MakeCurrent() => current = this;
         public void SetIMEEnabled(bool enabled) => imeEnabled = enabled;
-        public void SetIMECursorPosition(Vector2 position) { }
+        public void SetIMECursorPosition(Vector2 position) => imeCursorPosition = position;
         // Host side: the key reaches the next frame as text and as a KeyDown event.
         public void Type(char character)
         {
