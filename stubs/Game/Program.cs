@@ -24,7 +24,8 @@ public static class Game
         {
             string shown = plugin.Log.GetParsedText();
             Type(line);
-            if (plugin.Log.GetParsedText() != shown) Console.WriteLine(plugin.Log.GetParsedText().Split('\n')[^1]);
+            string now = plugin.Log.GetParsedText();
+            if (now != shown) Console.WriteLine(now.Split('\n')[^1]);
         }
         Stop();
     }
