@@ -73,11 +73,11 @@ internal sealed class NetworkChat
             }
             if (current != CSteamID.Nil) SteamMatchmaking.SetLobbyMemberData(current, CapabilityKey, Version);
         }
-        bool server = NetworkClient.activeHost;
+        bool hostCapable = NetworkClient.activeHost;
         // A remote client treats the host as chat-capable only when the lobby owner advertises the
         // same Version.
-        if (!server && SteamManager.Initialized && advertisedLobby != CSteamID.Nil) server = SteamMatchmaking.GetLobbyMemberData(advertisedLobby, SteamMatchmaking.GetLobbyOwner(advertisedLobby), CapabilityKey) == Version;
-        if (!HostReady && NetworkClient.isConnected && NetworkClient.ready && server && Time.unscaledTime >= nextHello)
+        if (!hostCapable && SteamManager.Initialized && advertisedLobby != CSteamID.Nil) hostCapable = SteamMatchmaking.GetLobbyMemberData(advertisedLobby, SteamMatchmaking.GetLobbyOwner(advertisedLobby), CapabilityKey) == Version;
+        if (!HostReady && NetworkClient.isConnected && NetworkClient.ready && hostCapable && Time.unscaledTime >= nextHello)
         {
             // Resends the hello every two seconds until the host replies.
             nextHello = Time.unscaledTime + 2f;
@@ -129,7 +129,7 @@ internal sealed class NetworkChat
         // number leaves id at zero.
         if (id == 0) ulong.TryParse(connection.address, out id);
         if (id == 0 && connection.identity != null) { var stamp = connection.identity.GetComponentInChildren<SteamIdComponent>(); if (stamp != null) id = stamp.SteamId; }
-        if (id != 0 && SteamManager.Initialized) { string steam = ChatProtocol.Clean(SteamFriends.GetFriendPersonaName(new CSteamID(id)), 48); if (steam.Length > 0) return steam; }
+        if (id != 0 && SteamManager.Initialized) { string steamName = ChatProtocol.Clean(SteamFriends.GetFriendPersonaName(new CSteamID(id)), 48); if (steamName.Length > 0) return steamName; }
         // Fallback when no Steam name is found, using the Mirror connection id.
         return "Player " + connection.connectionId;
     }
