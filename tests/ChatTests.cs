@@ -20,13 +20,13 @@ public class ProtocolTests
     [Fact]
     public void CleanAndTryDecodeKeepTextAndRefuseBadPackets()
     {
-        Assert.Equal(new string('x', ChatProtocol.MaxCharacters), ChatProtocol.Clean(new string('x', 300)));
+        Assert.Equal(new string('x', 256), ChatProtocol.Clean(new string('x', 300)));
         Assert.Equal("x", ChatProtocol.Clean("x\U0001F600", 2));
         byte[] packet = ChatProtocol.Encode(" a\u202Eb\u0007 안\u2066\u2028 ");
         Assert.True(ChatProtocol.TryDecode(packet, packet.Length, out string text));
         Assert.Equal("ab 안", text);
         byte[] Forged(int length, params byte[] tail) { var bytes = new byte[length]; packet[..16].Concat(tail).ToArray().CopyTo(bytes, 0); return bytes; }
-        foreach (var bad in new[] { Forged(16), Forged(ChatProtocol.MaxPacketBytes + 1, 65), Forged(17, 0xFF), Forged(17, 7), packet[1..] })
+        foreach (var bad in new[] { Forged(16), Forged(2049, 65), Forged(17, 0xFF), Forged(17, 7), packet[1..] })
             Assert.False(ChatProtocol.TryDecode(bad, bad.Length, out _));
         Assert.False(ChatProtocol.TryDecode(packet, packet.Length + 1, out _));
     }
@@ -37,7 +37,7 @@ public class ProtocolTests
         var chat = new NetworkChat((_, _) => { });
         var copy = NetworkMessages.Unpack<ChatWireV2>(NetworkMessages.Pack(new ChatWireV2 { Kind = 4, Name = new string('가', 60), Body = [1, 2] }));
         Assert.Equal((4, new string('가', 48), 2), (copy.Kind, copy.Name, copy.Body[1]));
-        Assert.Throws<InvalidDataException>(() => NetworkMessages.Pack(new ChatWireV2 { Body = new byte[ChatProtocol.MaxPacketBytes + 1] }));
+        Assert.Throws<InvalidDataException>(() => NetworkMessages.Pack(new ChatWireV2 { Body = new byte[2049] }));
         Assert.Throws<InvalidDataException>(() => NetworkMessages.Unpack<ChatWireV2>([4, 193, 0]));
         chat.Dispose();
     }
@@ -73,7 +73,7 @@ public class HostChatTests : World
         Game.Type("abc\x1b");
         Game.Type("abd\bc\t\u202E!");
         Game.Type(new string('x', 300));
-        Assert.Equal("Ana: 안녕 <b>you</b>\nAna: abc!\nAna: " + new string('x', ChatProtocol.MaxCharacters), Shown);
+        Assert.Equal("Ana: 안녕 <b>you</b>\nAna: abc!\nAna: " + new string('x', 256), Shown);
         Assert.StartsWith("<color=#FFDB52>", Plugin.Log.text);
         Assert.Equal((GameChatTheme.Paper, Game.HudFont), (Plugin.Log.color, Plugin.Log.font));
     }
